@@ -18,9 +18,9 @@ public static class Program
             var root = index >= 0 && index + 1 < args.Length ? args[index + 1] : AppContext.BaseDirectory;
             var language = LauncherPreferences.LoadLanguage(root, "pt");
             var text = new LauncherText(language);
-            // Only IOException is swallowed, so a log that cannot be written still lets the
+            // Only write errors are swallowed, so a log that cannot be written still lets the
             // warning show.
-            try { File.AppendAllText(Path.Combine(root, "bootstrap.log"), exception.ToString()); } catch (IOException) { }
+            try { File.AppendAllText(Path.Combine(root, "bootstrap.log"), exception.ToString()); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             MessageBox.Show(
                 text.T("error.bootstrap"),
                 "The War of Odramir",
